@@ -46,9 +46,8 @@ namespace Weldania.Video.Subtitles
 						sampleSum += Math.Abs(*p);
 						sampleCount++;
 
-						// Strict greater-than means each window takes k + 1 values but divides by
-						// k, so a level can slightly exceed 1.
-						if (sampleCount > k) {
+						// Each window takes exactly k values, as in the buffer overload.
+						if (sampleCount >= k) {
 							samples.Add((float)sampleSum / (k * 32767));
 
 							sampleCount = 0;
@@ -105,7 +104,7 @@ namespace Weldania.Video.Subtitles
 					sampleSum += Math.Abs(*p);
 					sampleCount++;
 
-					// Here windows close at exactly k values, unlike the stream overload.
+					// Windows close at exactly k values here.
 					if (sampleCount >= k) {
 						samples.Add((float)sampleSum / (k * 32767));
 

@@ -43,8 +43,8 @@ namespace Weldania.Video.Subtitles
 						sampleSum += Math.Abs(p->GetVal());
 						sampleCount++;
 
-						// Each window takes k + 1 values but divides by k.
-						if (sampleCount > k) {
+						// Each window takes exactly k values, as in the buffer overload.
+						if (sampleCount >= k) {
 							samples.Add((float)sampleSum / ((float)k * Int24.MaxValue));
 
 							sampleCount = 0;
@@ -153,8 +153,8 @@ namespace Weldania.Video.Subtitles
 					Int24* arr_d = (Int24*)pData;
 
 					while (arr_d < arr) {
-						// The cast to short keeps only the low 16 bits of the 24-bit value.
-						sh = (short)(arr_d->GetVal());
+						// The top 16 of the 24 bits give the 16-bit PCM value.
+						sh = (short)(arr_d->GetVal() >> 8);
 						pcm.Add(sh);
 						arr_d += segment;
 					}

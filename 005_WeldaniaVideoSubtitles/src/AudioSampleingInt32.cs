@@ -45,8 +45,8 @@ namespace Weldania.Video.Subtitles
 						sampleSum += Math.Abs(*p);
 						sampleCount++;
 
-						// Each window takes k + 1 values but divides by k.
-						if (sampleCount > k) {
+						// Each window takes exactly k values, as in the buffer overload.
+						if (sampleCount >= k) {
 							samples.Add((float)sampleSum / ((float)k * int.MaxValue));
 
 							sampleCount = 0;
@@ -153,8 +153,8 @@ namespace Weldania.Video.Subtitles
 					int* arr_d = (int*)pData;
 
 					while (arr_d < arr) {
-						// The cast to short keeps only the low 16 bits of each 32-bit value.
-						sh = (short)(*arr_d);
+						// The top 16 of the 32 bits give the 16-bit PCM value.
+						sh = (short)(*arr_d >> 16);
 						pcm.Add(sh);
 						arr_d += segment;
 					}

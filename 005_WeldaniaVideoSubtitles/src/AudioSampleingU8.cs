@@ -45,8 +45,8 @@ namespace Weldania.Video.Subtitles
 						sampleSum += Math.Abs(*p);
 						sampleCount++;
 
-						// Each window takes k + 1 values but divides by k.
-						if (sampleCount > k) {
+						// Each window takes exactly k values, as in the buffer overload.
+						if (sampleCount >= k) {
 							samples.Add((float)sampleSum / (k * byte.MaxValue));
 
 							sampleCount = 0;
@@ -155,8 +155,8 @@ namespace Weldania.Video.Subtitles
 					byte* arr_d = (byte*)pData;
 
 					while (arr_d < arr) {
-						// The byte widens to 0..255 without rescaling to the 16-bit range.
-						sh = (short)(*arr_d);
+						// Unsigned 8-bit centres on 128; moved to signed and scaled to 16 bits.
+						sh = (short)((*arr_d - 128) << 8);
 						pcm.Add(sh);
 						arr_d += segment;
 					}

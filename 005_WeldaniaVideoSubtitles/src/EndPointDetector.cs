@@ -141,8 +141,7 @@ namespace Weldania.Video.Subtitles
 						head.End = i;
 					}
 
-					// A run still open when the loop ends is never added, so sound reaching the
-					// last window is dropped.
+					// A run still open when the loop ends is closed after it, like any other.
 					continue;
 				}
 
@@ -158,6 +157,10 @@ namespace Weldania.Video.Subtitles
 					//下一段落
 					head = null;
 				}
+			}
+
+			if (head != null && head.End - head.Start > 1) {
+				arr.Add(head);
 			}
 
 			return arr;
