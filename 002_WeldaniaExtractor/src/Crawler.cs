@@ -194,9 +194,10 @@ namespace Weldania.Extractor
                 WebResponse webResult = CrawlByGet(uri, headers, encoding);
                 var stream = webResult.GetResponseStream();
 
-                var array = new byte[stream.Length];
-                stream.Read(array, 0, (int)stream.Length);
-                return array;
+                // A network stream has no Length, so the body is read to its end.
+                var array = new MemoryStream();
+                stream.CopyTo(array);
+                return array.ToArray();
             }
             catch (Exception ex)
             {
@@ -683,7 +684,8 @@ namespace Weldania.Extractor
             // IndexOutOfRangeException.
             if (!string.IsNullOrEmpty(postData))
             {
-                StringBuilder sb2 = new StringBuilder();//参数
+                // The CRLF ends the file bytes before the first text part's boundary.
+                StringBuilder sb2 = new StringBuilder("\r\n");//参数
                 string[] postdataarr = postData.Split('&');
 
                 foreach (var data in postdataarr)
@@ -727,8 +729,8 @@ namespace Weldania.Extractor
                 requestStream.Write(buffer, 0, size);
             }
 
-            // The text fields follow the file bytes, which is why the file part is not closed
-            // before them.
+            // The text fields follow the file bytes; their part begins with the CRLF that closes
+            // the file part.
             requestStream.Write(texHeaderBytes, 0, texHeaderBytes.Length);
             requestStream.Write(files, 0, files.Length);
 

@@ -78,6 +78,8 @@ namespace Weldania.Extractor
 
             Records = new Queue<UriRecord>();
 
+            CookieManager = new CookieContainer();
+
             RecordsFindedManager = new DicUriRecordManager();
         }
 
