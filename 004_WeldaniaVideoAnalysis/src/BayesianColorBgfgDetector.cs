@@ -10,9 +10,12 @@ namespace Weldania.Video.Analysis
     /// probability of seeing the colour there, and Pvb, of seeing it as background. A pixel whose
     /// colour differs from the reference by more than Delta levels is background only when its
     /// colour is among the first N1c entries and P(background | colour) = Pvb / Pv exceeds T.
-    /// The table learns at Alpha2; the reference follows background pixels at Alpha1 and
-    /// foreground pixels at Alpha3, so an object that stays becomes background. This compact
-    /// model does not use the colour co-occurrence settings (Lcc, N1cc, N2cc).
+    /// The table learns at Alpha2. The reference follows unchanged pixels at Alpha1 and foreground
+    /// pixels at Alpha3, so an object that stays becomes background, and takes a changed pixel
+    /// found background at once. The mask is opened and closed PerformMorphing times, regions
+    /// under MinArea are dropped, and holes filled when IsObjWithoutHoles is set. This compact
+    /// model does not use the colour co-occurrence settings (Lcc, N1cc, N2cc) nor
+    /// BgUpdateThreshold.
     /// </summary>
     public class BayesianColorBgfgDetector : IFgDetector
     {
@@ -57,7 +60,11 @@ namespace Weldania.Video.Analysis
                 _pv = new float[n * size];
                 _pvb = new float[n * size];
                 for (int i = 0; i < n; i++)
-                    SetColor(_reference, i, frame.Start[i]);
+                {
+                    _reference[i * 3] = frame.Start[i].Red;
+                    _reference[i * 3 + 1] = frame.Start[i].Green;
+                    _reference[i * 3 + 2] = frame.Start[i].Blue;
+                }
             }
 
             for (int i = 0; i < n; i++)
@@ -140,13 +147,6 @@ namespace Weldania.Video.Analysis
                 if (Math.Abs((a >> shift & 0xff) - (b >> shift & 0xff)) > Model.Delta)
                     return false;
             return true;
-        }
-
-        static void SetColor(float[] colors, int i, Rgb24 c)
-        {
-            colors[i * 3] = c.Red;
-            colors[i * 3 + 1] = c.Green;
-            colors[i * 3 + 2] = c.Blue;
         }
 
         static void Swap<T>(T[] array, int k)
