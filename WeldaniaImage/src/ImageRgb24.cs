@@ -102,7 +102,7 @@ namespace Weldania.Image
             }
         }
 
-        public Bitmap ToBitmap()
+        Bitmap ToBitmap()
         {
             var bmp = new Bitmap(Width, Height, PixelFormat.Format24bppRgb);
             CopyRows(bmp, ImageLockMode.WriteOnly, true);

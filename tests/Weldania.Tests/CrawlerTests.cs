@@ -114,7 +114,7 @@ namespace Weldania.Tests
         }
 
         [Fact]
-        public void CookiesAreKeptAndTheGlobalProxyIsUsedWhenEnabled()
+        public async System.Threading.Tasks.Task CookiesAreKeptAndTheGlobalProxyIsUsedWhenEnabled()
         {
             using (var server = new LoopbackServer(ctx =>
             {
@@ -149,7 +149,7 @@ namespace Weldania.Tests
                     });
                     // Mono never proxies loopback, so the proxied request names another host.
                     Assert.Equal("GET http://weldania.test/via HTTP/1.1", new Crawler().Get("http://weldania.test/via"));
-                    answer.Wait();
+                    await answer;
                 }
                 finally
                 {
