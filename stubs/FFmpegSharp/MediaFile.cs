@@ -54,7 +54,7 @@ namespace FFmpegSharp
     {
         public static string Quote(string path)
         {
-            return "\"" + path.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            return "\"" + path.Replace("\"", "\\\"") + "\"";
         }
 
         /// <summary>
@@ -79,7 +79,6 @@ namespace FFmpegSharp
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
-                RedirectStandardError = false,
                 CreateNoWindow = true
             };
             return Process.Start(info);

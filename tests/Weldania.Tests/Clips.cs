@@ -42,9 +42,9 @@ namespace Weldania.Tests
         /// <summary>
         /// A wave file of the tone in the given PCM codec, such as pcm_s24le.
         /// </summary>
-        public static string Wave(string codec, string source = ToneFrom1To2, string extra = "")
+        public static string Wave(string codec, string source = ToneFrom1To2)
         {
-            return Make(codec + extra.GetHashCode() + source.GetHashCode() + ".wav", "-f lavfi -i \"" + source + "\" " + extra + " -c:a " + codec);
+            return Make(codec + source.GetHashCode() + ".wav", "-f lavfi -i \"" + source + "\" -c:a " + codec);
         }
 
         public static string Make(string name, string args)

@@ -86,7 +86,7 @@ namespace Weldania.Tests
         [Fact]
         public void GetAudioPcmGivesTheFirstChannelAs16BitFromEverySampleSize()
         {
-            short[] reference = Pcm(Clips.Wave("pcm_s16le", Clips.ToneFrom1To2, "-ac 1"), 16000);
+            short[] reference = Pcm(Clips.Wave("pcm_s16le"), 16000);
             Assert.Equal(48000, reference.Length);
             Assert.InRange(reference.Max(), 9700, 9900);
             foreach (var codec in new[] { "pcm_u8", "pcm_s24le", "pcm_s32le" })

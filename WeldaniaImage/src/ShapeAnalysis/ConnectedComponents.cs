@@ -12,7 +12,7 @@ namespace Weldania.Image.ShapeAnalysis
         /// are cleared from the mask; with fillHoles, zero regions that do not reach the border
         /// are set to 255.
         /// </summary>
-        public static unsafe BlobList Find(ImageU8 mask, int minArea = 0, bool fillHoles = false)
+        public static BlobList Find(ImageU8 mask, int minArea = 0, bool fillHoles = false)
         {
             var blobs = new BlobList();
             var seen = new bool[mask.Length];
