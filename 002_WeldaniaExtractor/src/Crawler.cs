@@ -604,11 +604,8 @@ namespace Weldania.Extractor
                 // For a non-HTTP response the cast yields null, the property access throws, and
                 // UTF-8 is kept.
                 var httpressponse = res as HttpWebResponse;
-                // Content-Encoding is tried first. A value that is not a charset name, such as
-                // gzip, makes GetEncoding throw, the exception is reported, and UTF-8 stays.
-                string sCharacterSet = httpressponse.ContentEncoding;
-                if (string.IsNullOrEmpty(sCharacterSet))
-                    sCharacterSet = httpressponse.CharacterSet;
+                // The charset comes from Content-Type; Content-Encoding names the compression.
+                string sCharacterSet = httpressponse.CharacterSet;
                 if (!string.IsNullOrEmpty(sCharacterSet))
                     encoding = Encoding.GetEncoding(sCharacterSet);
             }
@@ -731,8 +728,12 @@ namespace Weldania.Extractor
 
             // The text fields follow the file bytes; their part begins with the CRLF that closes
             // the file part.
-            requestStream.Write(texHeaderBytes, 0, texHeaderBytes.Length);
-            requestStream.Write(files, 0, files.Length);
+            // An empty block is not written: under Mono a zero-length Write after the last byte of
+            // ContentLength sends the body again.
+            if (texHeaderBytes.Length > 0)
+                requestStream.Write(texHeaderBytes, 0, texHeaderBytes.Length);
+            if (files.Length > 0)
+                requestStream.Write(files, 0, files.Length);
 
             // There is no catch in this method, so upload failures throw to the caller instead of
             // raising ExceptionReceived.

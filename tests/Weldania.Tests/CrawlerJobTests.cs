@@ -10,8 +10,9 @@ namespace Weldania.Tests
     public class CrawlerJobTests
     {
         /// <summary>
-        /// A site: / links to /a, /b and /login; /a to /c and /a again; /c to /d; /login sets a
-        /// cookie and links to /private, which needs it; /slow/N links to /slow/N+1 after 200 ms.
+        /// A site: / links to /a, /b and /login; /a to /c and /a again; /c to /d.html (root-relative);
+        /// /login sets a cookie and links to /private, which needs it; /slow/N links to /slow/N+1
+        /// after 200 ms.
         /// </summary>
         static LoopbackServer Site()
         {
@@ -22,7 +23,7 @@ namespace Weldania.Tests
                 {
                     case "/": links = "a b login http://127.0.0.2/elsewhere"; break;
                     case "/a": links = "c a"; break;
-                    case "/c": links = "d"; break;
+                    case "/c": links = "/d.html"; break;
                     case "/login":
                         ctx.Response.AppendHeader("Set-Cookie", "sid=1; path=/");
                         links = "private";
@@ -73,9 +74,9 @@ namespace Weldania.Tests
             {
                 var messages = new List<string>();
                 var pages = Crawl(new CrawlerJob(Config(server)), messages);
-                Assert.Equal(new[] { "/", "/a", "/b", "/c", "/d", "/login", "/private" }, pages.Keys.OrderBy(k => k));
+                Assert.Equal(new[] { "/", "/a", "/b", "/c", "/d.html", "/login", "/private" }, pages.Keys.OrderBy(k => k));
                 Assert.Equal("secret", pages["/private"]);
-                Assert.Equal("page /d", pages["/d"]);
+                Assert.Equal("page /d.html", pages["/d.html"]);
                 Assert.Equal("初始化种子--" + server.Url, messages[1]);
                 Assert.Equal(9, messages.Count);
             }
@@ -89,9 +90,9 @@ namespace Weldania.Tests
                 Assert.Equal(new[] { "/", "/a", "/b", "/login" }, Crawl(new CrawlerJob(Config(server, maxDeep: 2))).Keys.OrderBy(k => k));
                 Assert.Equal(new[] { "/" }, Crawl(new CrawlerJob(Config(server, maxDeep: 1))).Keys);
 
-                // The page limit counts the queue: / queues /a and /b but not /login; /c and /d
+                // The page limit counts the queue: / queues /a and /b but not /login; /c and /d.html
                 // come while the queue has room.
-                Assert.Equal(new[] { "/", "/a", "/b", "/c", "/d" }, Crawl(new CrawlerJob(Config(server, maxPages: 2))).Keys.OrderBy(k => k));
+                Assert.Equal(new[] { "/", "/a", "/b", "/c", "/d.html" }, Crawl(new CrawlerJob(Config(server, maxPages: 2))).Keys.OrderBy(k => k));
 
                 var none = Config(server);
                 none.UrlMatchers.Clear();

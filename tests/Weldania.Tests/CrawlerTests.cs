@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using Weldania.Extractor;
 using Xunit;
 
@@ -67,21 +68,24 @@ namespace Weldania.Tests
             Encoding gb2312 = Encoding.GetEncoding("gb2312");
             using (var server = new LoopbackServer(ctx =>
             {
+                ctx.Response.ContentType = "text/html; charset=gb2312";
                 if (ctx.Request.Url.AbsolutePath == "/gzip")
                 {
                     ctx.Response.AddHeader("Content-Encoding", "gzip");
                     var ms = new MemoryStream();
                     using (var gz = new GZipStream(ms, CompressionMode.Compress))
-                        gz.Write(LoopbackServer.Text("zipped 字幕"), 0, LoopbackServer.Text("zipped 字幕").Length);
+                        gz.Write(gb2312.GetBytes("zipped 字幕"), 0, gb2312.GetBytes("zipped 字幕").Length);
                     return ms.ToArray();
                 }
-                ctx.Response.ContentType = "text/html; charset=gb2312";
                 return gb2312.GetBytes("字幕");
             }))
             {
                 var crawler = new Crawler();
+                var errors = new List<Exception>();
+                crawler.ExceptionReceived += (s, e) => errors.Add(e.InnerException);
                 Assert.Equal("字幕", crawler.Get(server.Url + "gb"));
                 Assert.Equal("zipped 字幕", crawler.Get(server.Url + "gzip"));
+                Assert.Empty(errors);
                 crawler.Encoding = Encoding.ASCII;
                 Assert.Equal("????", crawler.Get(server.Url + "gb"));
             }
@@ -177,6 +181,57 @@ namespace Weldania.Tests
                 parts[name] = part.Substring(split + 4, part.Length - split - 6);
             }
             return parts;
+        }
+
+        /// <summary>
+        /// Uploads to a server on a raw socket that reads the head and exactly Content-Length bytes
+        /// of body, then waits 300 ms; returns its reply and how many more bytes came meanwhile.
+        /// </summary>
+        static string RawUpload(string file, string postData, out int extra)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int more = 0;
+            var server = System.Threading.Tasks.Task.Run(() =>
+            {
+                using (var client = listener.AcceptTcpClient())
+                {
+                    var stream = client.GetStream();
+                    string head = "";
+                    while (!head.EndsWith("\r\n\r\n"))
+                        head += (char)stream.ReadByte();
+                    int length = int.Parse(Regex.Match(head, @"Content-Length: (\d+)").Groups[1].Value);
+                    while (length-- > 0)
+                        stream.ReadByte();
+                    stream.ReadTimeout = 300;
+                    try { while (stream.ReadByte() >= 0) more++; } catch (IOException) { }
+                    byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok");
+                    stream.Write(reply, 0, reply.Length);
+                }
+            });
+            try
+            {
+                return new Crawler().UploadFile(file, "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/", "upload", postData, null);
+            }
+            finally
+            {
+                server.Wait();
+                listener.Stop();
+                extra = more;
+            }
+        }
+
+        [Fact]
+        public void UploadFileSendsExactlyContentLengthBytes()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "FILEDATA");
+            foreach (string postData in new[] { "a=1", null })
+            {
+                Assert.Equal("ok", RawUpload(file, postData, out int extra));
+                Assert.Equal(0, extra);
+            }
+            File.Delete(file);
         }
 
         [Fact]

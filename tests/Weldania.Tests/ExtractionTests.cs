@@ -38,8 +38,8 @@ namespace Weldania.Tests
         [Fact]
         public void InnerUriListResolvesEveryLinkAttribute()
         {
-            Assert.Equal(new[] { "/dir/bg.png", "/n1", "/dir/l.png", "/dir/i.png", "/fixed", "/dir/p2.html" },
-                HtmlNodeHelper.GetInnerUriList(Base, Page).Select(u => u.AbsolutePath));
+            Assert.Equal(new[] { "/dir/bg.png", "/n1", "/dir/l.png", "/dir/i.png", "/fixed", "/dir/p2.html" }.Select(p => "http://127.0.0.1" + p),
+                HtmlNodeHelper.GetInnerUriList(Base, Page).Select(u => u.AbsoluteUri));
 
             var writer = new StringWriter();
             HtmlNodeHelper.WriteNode(Root(), writer, 0);
