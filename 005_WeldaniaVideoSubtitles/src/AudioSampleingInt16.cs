@@ -43,7 +43,7 @@ namespace Weldania.Video.Subtitles
 
 					//采样1/10 秒的内容
 					for (int i = 0; i < count; i++) {
-						sampleSum += Math.Abs(*p);
+						sampleSum += Math.Abs((int)*p);
 						sampleCount++;
 
 						// Each window takes exactly k values, as in the buffer overload.
@@ -101,7 +101,7 @@ namespace Weldania.Video.Subtitles
 
 				//采样1/10 秒的内容
 				for (int i = 0; i < count; i++) {
-					sampleSum += Math.Abs(*p);
+					sampleSum += Math.Abs((int)*p);
 					sampleCount++;
 
 					// Windows close at exactly k values here.

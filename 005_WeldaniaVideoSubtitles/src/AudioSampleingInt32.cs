@@ -41,8 +41,8 @@ namespace Weldania.Video.Subtitles
 
 					//采样1/10 秒的内容
 					for (int i = 0; i < count; i++) {
-						// Math.Abs on int.MinValue throws an OverflowException.
-						sampleSum += Math.Abs(*p);
+						// Taken in a long, so int.MinValue does not overflow.
+						sampleSum += Math.Abs((long)*p);
 						sampleCount++;
 
 						// Each window takes exactly k values, as in the buffer overload.
@@ -100,7 +100,7 @@ namespace Weldania.Video.Subtitles
 
 				//采样1/10 秒的内容
 				for (int i = 0; i < count; i++) {
-					sampleSum += Math.Abs(*p);
+					sampleSum += Math.Abs((long)*p);
 					sampleCount++;
 
 					// Windows close at exactly k values here.

@@ -5,8 +5,8 @@ using FFmpegSharp;
 namespace Weldania.Video.Subtitles
 {
 	/// <summary>
-	/// Same windowing for unsigned 8-bit samples, normalized by 255; silence is near 128, so levels
-	/// do not fall to zero.
+	/// Same windowing for unsigned 8-bit samples, taken around 128 and normalized by 127, so silence
+	/// gives levels near zero.
 	/// </summary>
 	public struct AudioSampleingU8
 	{
@@ -41,13 +41,13 @@ namespace Weldania.Video.Subtitles
 
 					//采样1/10 秒的内容
 					for (int i = 0; i < count; i++) {
-						// Bytes are never negative, so Math.Abs leaves the value unchanged.
-						sampleSum += Math.Abs(*p);
+						// Unsigned 8-bit centres on 128, as in TakePCM.
+						sampleSum += Math.Abs(*p - 128);
 						sampleCount++;
 
 						// Each window takes exactly k values, as in the buffer overload.
 						if (sampleCount >= k) {
-							samples.Add((float)sampleSum / (k * byte.MaxValue));
+							samples.Add((float)sampleSum / (k * sbyte.MaxValue));
 
 							sampleCount = 0;
 							sampleSum = 0;
@@ -73,7 +73,7 @@ namespace Weldania.Video.Subtitles
 			//最后一次误差的处理。
 			if (sampleCount > 0) {
 				// The trailing partial window is divided by its own count.
-				samples.Add((float)sampleSum / (sampleCount * byte.MaxValue));
+				samples.Add((float)sampleSum / (sampleCount * sbyte.MaxValue));
 			}
 		}
 
@@ -100,12 +100,12 @@ namespace Weldania.Video.Subtitles
 
 				//采样1/10 秒的内容
 				for (int i = 0; i < count; i++) {
-					sampleSum += Math.Abs(*p);
+					sampleSum += Math.Abs(*p - 128);
 					sampleCount++;
 
 					// Windows close at exactly k values here.
 					if (sampleCount >= k) {
-						samples.Add((float)sampleSum / (k * byte.MaxValue));
+						samples.Add((float)sampleSum / (k * sbyte.MaxValue));
 
 						sampleCount = 0;
 						sampleSum = 0;
@@ -121,7 +121,7 @@ namespace Weldania.Video.Subtitles
 					// Padding repeats the partial sum over a full k.
 					for (var j = c; j < samplingRate; j++) {
 						//用剩余的累计值补全。
-						samples.Add((float)sampleSum / (k * byte.MaxValue));
+						samples.Add((float)sampleSum / (k * sbyte.MaxValue));
 					}
 				}
 			}

@@ -60,7 +60,7 @@ namespace Weldania.Video.Subtitles
 			//每step样本数，求得平均绝对值。
 			for (int i = 0; i < length; i++) {
 				//平均绝对值。
-				double d = Math.Abs(p[i]) / maxInt16;
+				double d = Math.Abs((int)p[i]) / maxInt16;
 				//对应的 point index
 				int index = i / step;
 				//每数值除以step, 保证某一步骤的大小差不超过1.

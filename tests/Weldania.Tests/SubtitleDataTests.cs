@@ -72,9 +72,10 @@ namespace Weldania.Tests
         {
             var account = new AccountData();
             account.Videos.Add(Sample());
+            account.Videos[0].FontColor = 0;
             var copy = ProtoBufHelper.DeSerialize<AccountData>(ProtoBufHelper.Serialize(account)).Videos.Single();
             Assert.Equal("v1", copy.VideoId);
-            Assert.Equal(0xffffff, copy.FontColor);
+            Assert.Equal(0, copy.FontColor);
             Assert.Equal(new DateTime(2026, 1, 2, 3, 4, 5), copy.CreatedAt);
             Assert.Equal("Good night" + Environment.NewLine + "晚安", copy.FindSubText(6));
             Assert.Equal(1.5, copy.Find("b").Attachments.Single().Value);

@@ -47,15 +47,23 @@ namespace Weldania.Tests
         [Fact]
         public void HandleWithIgnoreDetectSubtitlesTakesTheSpanOfTheSound()
         {
-            var video = new VideoFile(Clips.Video) { IgnoreDetectSubtitles = true };
-            int frames = 0;
-            video.OnFrame = (img, index) => frames++;
-            video.Handle();
-            video.Close();
-            Assert.Equal(0, frames);
-            var span = Assert.Single(video.Subtitles);
-            Assert.InRange(span.StartSeconds, 0.9, 1.1);
-            Assert.InRange(span.EndSeconds, 1.8, 2.1);
+            // The clip, then a full-scale square wave from 1 s to 2 s in 8, 16 and 32 bits.
+            const string fullScale = "aevalsrc=exprs='if(between(t,1,2),sgn(sin(2*PI*1000*t)),0)':s=16000:d=3";
+            foreach (string path in new[] { Clips.Video, Clips.Wave("pcm_u8", fullScale), Clips.Wave("pcm_s16le", fullScale), Clips.Wave("pcm_s32le", fullScale) })
+            {
+                var video = new VideoFile(path) { IgnoreDetectSubtitles = true };
+                int frames = 0;
+                video.OnFrame = (img, index) => frames++;
+                video.Handle();
+                video.Close();
+                Assert.Equal(0, frames);
+                var span = Assert.Single(video.Subtitles);
+                Assert.InRange(span.StartSeconds, 0.9, 1.1);
+                Assert.InRange(span.EndSeconds, 1.8, 2.1);
+                Assert.Equal(30, video.AudioSamples.Count);
+                for (int i = 0; i < 30; i++)
+                    Assert.True(i >= 10 && i < 20 ? video.AudioSamples[i] > 0.15 : video.AudioSamples[i] < 0.01, path + " level " + i + " " + video.AudioSamples[i]);
+            }
         }
 
         [Fact]
@@ -161,8 +169,8 @@ namespace Weldania.Tests
                 levels[codec] = list;
             }
             Assert.InRange(levels["pcm_s16le"][0], 0.05, 0.5);
-            Assert.InRange(levels["pcm_s24le"][0], levels["pcm_s16le"][0] - 0.01, levels["pcm_s16le"][0] + 0.01);
-            Assert.InRange(levels["pcm_s32le"][0], levels["pcm_s16le"][0] - 0.01, levels["pcm_s16le"][0] + 0.01);
+            foreach (var codec in new[] { "pcm_u8", "pcm_s24le", "pcm_s32le" })
+                Assert.InRange(levels[codec][0], levels["pcm_s16le"][0] - 0.01, levels["pcm_s16le"][0] + 0.01);
 
             var s16 = new MediaFile(Clips.Wave("pcm_s16le", tone)).Streams.OfType<AudioDecoderStream>().Single();
             var buffer = new byte[96000];

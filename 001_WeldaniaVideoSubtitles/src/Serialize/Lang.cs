@@ -252,7 +252,7 @@ namespace Weldania.Video.Subtitles.Serialize
         [ProtoMember(14)]
         public string Action { get; set; }
 
-        [ProtoMember(15)]
+        [ProtoMember(15, IsRequired = true)]
         public int FontColor { get; set; }
 
         [ProtoMember(16)]
