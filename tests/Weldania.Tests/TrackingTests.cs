@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Weldania.Image;
 using Weldania.Video.Analysis;
 using Weldania.Video.Analysis.Tracking;
@@ -63,6 +64,22 @@ namespace Weldania.Tests
         {
             AssertFollows(VideoTracker.Create());
             AssertFollows(VideoTracker.Create(new BayesianColorBgfgDetector(), new MeanSiftFgSceneTracker(), new CCBlobDetector()));
+        }
+
+        [Fact]
+        public void SquaresThatCrossAreFollowedAfterTheyPart()
+        {
+            // Rightwards at y 20 and leftwards at y 26, 2 pixels a frame: they overlap in frames 23
+            // to 28, so from frame 44 each must have a track and no track may stand elsewhere.
+            Func<int, int[][]> squaresAt = i => new[] { new[] { 4 + 2 * i, 20, 12, 12 }, new[] { 104 - 2 * i, 26, 12, 12 } };
+            var seen = Run(VideoTracker.Create(), 50, squaresAt);
+            for (int i = 44; i < 50; i++)
+            {
+                var tracks = seen[i].Split(' ').Select(b => b.Split(':', ',').Skip(1).Select(int.Parse).ToArray()).ToList();
+                Func<int[], int[], bool> near = (t, sq) => Math.Abs(t[0] - sq[0]) <= 2 && Math.Abs(t[1] - sq[1]) <= 2;
+                Assert.All(squaresAt(i), sq => Assert.Contains(tracks, t => near(t, sq)));
+                Assert.All(tracks, t => Assert.Contains(squaresAt(i), sq => near(t, sq)));
+            }
         }
 
         [Fact]

@@ -7,11 +7,14 @@ namespace Weldania.Video.Analysis.Tracking
     /// <summary>
     /// Mean shift on the foreground mask: the blob's window moves to the centre of the foreground
     /// pixels under it until it settles. The mask is all it reads, so it keeps no model: Init,
-    /// Update and Release have nothing to learn or free.
+    /// Update and Release have nothing to learn or free. It keeps only its last step, which
+    /// carries the blob through a collision.
     /// </summary>
     public class MeanSiftFgBlobTracker : IBlobTracker
     {
         const int MaxIterations = 10;
+
+        int _stepX, _stepY;
 
         public bool Collision { get; set; }
 
@@ -37,6 +40,8 @@ namespace Weldania.Video.Analysis.Tracking
                 blob.X = x0;
                 blob.Y = y0;
             }
+            _stepX = blob.X - pBlobPrev.X;
+            _stepY = blob.Y - pBlobPrev.Y;
             return blob;
         }
 
@@ -57,10 +62,12 @@ namespace Weldania.Video.Analysis.Tracking
         }
 
         /// <summary>
-        /// Keeps the blob where it was this frame.
+        /// Moves the blob by its last step, since the foreground under it is shared with another.
         /// </summary>
         public void SkipProcess(Blob pBlobInit, ImageRgb24 pImg, ImageU8 pImgFG)
         {
+            pBlobInit.X += _stepX;
+            pBlobInit.Y += _stepY;
         }
 
         public void Update(Blob pBlobInit, ImageRgb24 pImg, ImageU8 pImgFG)

@@ -6,7 +6,8 @@ namespace Weldania.Video.Analysis.Tracking
 {
     /// <summary>
     /// Keeps the blobs of a scene, each moved by the IBlobTracker that CreateBlobTracker makes for
-    /// it. A tracker whose blob overlaps another one is in collision and skips the frame.
+    /// it. A tracker whose blob overlaps another one is in collision and skips the frame, which
+    /// moves the blob on by its last step until the two part.
     /// </summary>
     public class SceneTracker
     {
