@@ -38,10 +38,17 @@ namespace Weldania.Tests
             Assert.InRange(span.StartSeconds, 0.96, 1.08);
             Assert.InRange(span.EndSeconds, 1.96, 2.08);
 
-            // A level every 0.1 s: loud from 1 s to 2 s only.
-            Assert.Equal(30, video.AudioSamples.Count);
+            AssertLoudFrom1To2(video.AudioSamples, Clips.Video);
+        }
+
+        /// <summary>
+        /// A level every 0.1 s of a 3 s source: loud from 1 s to 2 s only.
+        /// </summary>
+        static void AssertLoudFrom1To2(List<float> levels, string source)
+        {
+            Assert.Equal(30, levels.Count);
             for (int i = 0; i < 30; i++)
-                Assert.True(i >= 10 && i < 20 ? video.AudioSamples[i] > 0.15 : video.AudioSamples[i] < 0.01, "level " + i + " " + video.AudioSamples[i]);
+                Assert.True(i >= 10 && i < 20 ? levels[i] > 0.15 : levels[i] < 0.01, source + " level " + i + " " + levels[i]);
         }
 
         [Fact]
@@ -60,9 +67,7 @@ namespace Weldania.Tests
                 var span = Assert.Single(video.Subtitles);
                 Assert.InRange(span.StartSeconds, 0.9, 1.1);
                 Assert.InRange(span.EndSeconds, 1.8, 2.1);
-                Assert.Equal(30, video.AudioSamples.Count);
-                for (int i = 0; i < 30; i++)
-                    Assert.True(i >= 10 && i < 20 ? video.AudioSamples[i] > 0.15 : video.AudioSamples[i] < 0.01, path + " level " + i + " " + video.AudioSamples[i]);
+                AssertLoudFrom1To2(video.AudioSamples, path);
             }
         }
 
