@@ -163,7 +163,8 @@ namespace Weldania.Extractor
         {
             WebResponse webResult = Crawl(uri);
 
-            return webResult.GetResponseStream();
+            // A failed fetch was already reported through ExceptionReceived and gives null.
+            return webResult == null ? null : webResult.GetResponseStream();
         }
 
         /// <summary>
@@ -177,7 +178,8 @@ namespace Weldania.Extractor
         {
             WebResponse webResult = CrawlByGet(uri, headers, encoding);
 
-            return webResult.GetResponseStream();
+            // A failed fetch was already reported through ExceptionReceived and gives null.
+            return webResult == null ? null : webResult.GetResponseStream();
         }
 
         /// <summary>
@@ -192,12 +194,18 @@ namespace Weldania.Extractor
             try
             {
                 WebResponse webResult = CrawlByGet(uri, headers, encoding);
-                var stream = webResult.GetResponseStream();
+                // A failed fetch was already reported through ExceptionReceived.
+                if (webResult == null)
+                    return new byte[0];
+                using (webResult)
+                {
+                    var stream = webResult.GetResponseStream();
 
-                // A network stream has no Length, so the body is read to its end.
-                var array = new MemoryStream();
-                stream.CopyTo(array);
-                return array.ToArray();
+                    // A network stream has no Length, so the body is read to its end.
+                    var array = new MemoryStream();
+                    stream.CopyTo(array);
+                    return array.ToArray();
+                }
             }
             catch (Exception ex)
             {
@@ -266,6 +274,7 @@ namespace Weldania.Extractor
             // this check.
             if (res.ContentLength > MaxContentLength)
             {
+                res.Close();
                 throw new CrawlException(uri.AbsoluteUri + ": the content is too long.");
             }
 
@@ -640,7 +649,7 @@ namespace Weldania.Extractor
         /// <param name="endWithBoundary">是否在数据末尾添加boundary</param>
         /// <returns></returns>
         /// <remarks>此代码仅作个人测试，如果要实际投入使用，可能需要进一步改进</remarks>
-        public string UploadFile(string path, string url, string fileFormName, string postData, List<KeyValuePair<string, string>> headers, bool endWithBoundary=false)
+        public string UploadFile(string path, string url, string fileFormName, string postData, List<KeyValuePair<string, string>> headers, bool endWithBoundary=true)
         {
             //此处文件的mime类型一般为 image/jpeg ,作了简化,各位可自己改进从文件名获取的方法
             string contentType = "image/jpeg";
@@ -687,7 +696,8 @@ namespace Weldania.Extractor
 
                 foreach (var data in postdataarr)
                 {
-                    var its = data.Split('=');
+                    // Only the first '=' splits, so a value may hold '='.
+                    var its = data.Split(new[] { '=' }, 2);
                     sb2.AppendFormat("--{0}\r\nContent-Disposition: form-data; name=\"{1}\"\r\n\r\n{2}\r\n", boundary, its[0], its[1]);
                 }
 
@@ -725,6 +735,7 @@ namespace Weldania.Extractor
             {
                 requestStream.Write(buffer, 0, size);
             }
+            fileStream.Close();
 
             // The text fields follow the file bytes; their part begins with the CRLF that closes
             // the file part.
@@ -734,6 +745,7 @@ namespace Weldania.Extractor
                 requestStream.Write(texHeaderBytes, 0, texHeaderBytes.Length);
             if (files.Length > 0)
                 requestStream.Write(files, 0, files.Length);
+            requestStream.Close();
 
             // There is no catch in this method, so upload failures throw to the caller instead of
             // raising ExceptionReceived.

@@ -152,7 +152,7 @@ namespace Weldania.Extractor
             UriRecord record = null;
 
             // Ends when Stop clears Running or the queue is empty. Only this thread enqueues, so
-            // an empty queue means the crawl is done.
+            // an empty queue means the crawl is done, and Running is cleared after the loop.
             while (Running && (record = GetNextUriRecord()) != null)
             {
                 OnCralwerMessageReceived(new CrawlerMessageEventArgs("爬取url(深度:" + record.Deep + ")--" + record.Uri.AbsoluteUri));
@@ -221,6 +221,9 @@ namespace Weldania.Extractor
                     }
                 }
             }
+
+            // A crawl that ran out of pages can be started again.
+            Running = false;
         }
 
         /// <summary>
@@ -247,6 +250,8 @@ namespace Weldania.Extractor
                         if (!RecordsCrawledManager.Find(uri))
                         {
                             Records.Enqueue(record);
+                            // Marked as found, so a page that links to a seed does not queue it again.
+                            RecordsFindedManager.Add(uri);
                             OnCralwerMessageReceived(new CrawlerMessageEventArgs("初始化种子--" + record.Uri.AbsoluteUri));
                         }
                     }

@@ -19,7 +19,7 @@ namespace Weldania.Extractor
         }
         public void Add(Uri uri)
         {
-            // Only writes take the lock.
+            // Reads and writes take the lock, since crawler threads may share one manager.
             lock (SyncRoot)
             {
                 Cache[uri.AbsoluteUri] = true;
@@ -27,7 +27,10 @@ namespace Weldania.Extractor
         }
         public bool Find(Uri uri)
         {
-            return Cache.ContainsKey(uri.AbsoluteUri);
+            lock (SyncRoot)
+            {
+                return Cache.ContainsKey(uri.AbsoluteUri);
+            }
         }
     }
 }

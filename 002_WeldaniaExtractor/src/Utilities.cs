@@ -38,6 +38,9 @@ namespace Weldania.Extractor
         {
             lock (SyncRoot)
             {
+                // An assembly already added keeps its types once.
+                if (Assemblys.Contains(asm))
+                    return;
                 Assemblys.Add(asm);
 
                 // GetTypes throws ReflectionTypeLoadException if any type cannot load; the
@@ -135,8 +138,7 @@ namespace Weldania.Extractor
         }
 
         /// <summary>
-        /// Calling Init before the property is first used loads the plugin twice and registers its
-        /// types twice.
+        /// Loads the plugin; an assembly loaded again is not registered twice.
         /// </summary>
         public static void Init()
         {

@@ -73,12 +73,15 @@ namespace Weldania.Tests
             using (var server = Site())
             {
                 var messages = new List<string>();
-                var pages = Crawl(new CrawlerJob(Config(server)), messages);
+                // /a is a seed too: / links to it before it is crawled, and it is crawled once.
+                var config = Config(server);
+                config.StartUrls.Add(server.Url + "a");
+                var pages = Crawl(new CrawlerJob(config), messages);
                 Assert.Equal(new[] { "/", "/a", "/b", "/c", "/d.html", "/login", "/private" }, pages.Keys.OrderBy(k => k));
                 Assert.Equal("secret", pages["/private"]);
                 Assert.Equal("page /d.html", pages["/d.html"]);
                 Assert.Equal("初始化种子--" + server.Url, messages[1]);
-                Assert.Equal(9, messages.Count);
+                Assert.Equal(10, messages.Count);
             }
         }
 
@@ -106,7 +109,7 @@ namespace Weldania.Tests
         }
 
         [Fact]
-        public void StopEndsTheCrawl()
+        public void StopEndsTheCrawlAndAFinishedJobStartsAgain()
         {
             using (var server = Site())
             {
@@ -122,6 +125,20 @@ namespace Weldania.Tests
                 // The page being fetched when Stop came is not reported, and no other follows.
                 Assert.Equal(2, stopped);
                 Assert.Equal(stopped, pages);
+
+                // Once its queue is empty the job starts again, and takes a seed added since.
+                var config = Config(server, seed: "b");
+                var finished = new CrawlerJob(config);
+                var seen = new List<string>();
+                finished.TextCrawledOk += (s, e) => { lock (seen) seen.Add(e.UriRecord.Uri.AbsolutePath); };
+                finished.Start();
+                config.StartUrls.Add(server.Url + "x");
+                for (int i = 0; i < 250 && seen.Count < 2; i++)
+                {
+                    Thread.Sleep(20);
+                    finished.Start();
+                }
+                Assert.Equal(new[] { "/b", "/x" }, seen);
             }
         }
 

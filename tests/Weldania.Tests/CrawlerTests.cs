@@ -58,7 +58,9 @@ namespace Weldania.Tests
                 Assert.StartsWith("GET|/p||", crawler.GetResponseString(new UrlContext(uri)));
 
                 Assert.Equal("GET|/s||application/x-www-form-urlencoded|||", new StreamReader(crawler.GetResponseStream(new Uri(server.Url + "s"))).ReadToEnd());
-                Assert.Equal("GET|/b||application/x-www-form-urlencoded|||", Encoding.UTF8.GetString(crawler.GetResponseBytes(new Uri(server.Url + "b"), null, Encoding.UTF8)));
+                // Each response is closed, so more requests than the host's two connections go through.
+                for (int i = 0; i < 3; i++)
+                    Assert.Equal("GET|/b||application/x-www-form-urlencoded|||", Encoding.UTF8.GetString(crawler.GetResponseBytes(new Uri(server.Url + "b"), null, Encoding.UTF8)));
             }
         }
 
@@ -114,6 +116,10 @@ namespace Weldania.Tests
 
                 Assert.Empty(crawler.GetResponseBytes(new Uri("http://127.0.0.1:1/"), null, Encoding.UTF8));
                 Assert.IsType<WebException>(errors[1]);
+                Assert.Null(crawler.GetResponseStream(new Uri(server.Url + "missing")));
+                Assert.Null(crawler.GetResponseStream(new Uri(server.Url + "missing"), null, Encoding.UTF8));
+                Assert.Equal(4, errors.Count);
+                Assert.All(errors, e => Assert.IsType<WebException>(e));
             }
         }
 
@@ -239,20 +245,22 @@ namespace Weldania.Tests
         {
             string file = Path.GetTempFileName();
             File.WriteAllText(file, "FILEDATA");
-            Dictionary<string, string> parts = null;
+            string[] body = null;
             using (var server = new LoopbackServer(ctx =>
             {
-                parts = Parts(ctx.Request.ContentType, new StreamReader(ctx.Request.InputStream).ReadToEnd());
+                body = new[] { ctx.Request.ContentType, new StreamReader(ctx.Request.InputStream).ReadToEnd() };
                 return LoopbackServer.Text("ok");
             }))
             {
                 foreach (bool end in new[] { false, true })
                 {
                     Assert.Equal("ok", new Crawler().UploadFile(file, server.Url, "upload", "a=1&b=2", Pairs("X-Test", "h"), end));
-                    Assert.Equal(new Dictionary<string, string> { { "upload", "FILEDATA" }, { "a", "1" }, { "b", "2" } }, parts);
+                    Assert.Equal(new Dictionary<string, string> { { "upload", "FILEDATA" }, { "a", "1" }, { "b", "2" } }, Parts(body[0], body[1]));
                 }
-                new Crawler().UploadFile(file, server.Url, "upload", null, null, true);
-                Assert.Equal(new Dictionary<string, string> { { "upload", "FILEDATA" } }, parts);
+                // By default the body ends with the closing boundary, and the file is released.
+                new Crawler().UploadFile(file, server.Url, "upload", null, null);
+                Assert.Equal(new Dictionary<string, string> { { "upload", "FILEDATA" } }, Parts(body[0], body[1]));
+                File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
             }
             File.Delete(file);
         }

@@ -247,7 +247,7 @@ namespace Weldania.Tests
                 Assert.Equal(new[] { "AB" }, pipe.Handle(new[] { "ab" }));
                 var writer = new StringWriter();
                 Util.PluginAssemblyManager.WriteTo(writer);
-                Assert.Equal(2, writer.ToString().Split('\n').Count(l => l.StartsWith("Orc.Extractor.Plugin")));
+                Assert.Equal(1, writer.ToString().Split('\n').Count(l => l.StartsWith("Orc.Extractor.Plugin")));
             }
             finally
             {
