@@ -22,13 +22,16 @@ namespace Weldania.Video.Subtitles
 			//均值计算
 			int k = ads.SampleRate * ads.Channels / samplingRate;
 
+			//采样计数器。
+			// Counts the windows of the whole stream, as the buffer overload counts those of its
+			// buffer.
+			int c = 0;
+
 			fixed (byte* pData = buff) {
 				while (true) {
 					//采样工作
 					int count = ads.Read(buff, 0, buff.Length);
 
-					//采样计数器。
-					int c = 0;
 					//点指针
 					short* p = (short*)pData;
 
@@ -58,16 +61,6 @@ namespace Weldania.Video.Subtitles
 
 						p++;
 					}
-
-					//如果没有采集足够样品，则需要补全。
-					if (c < samplingRate) {
-						// Pads each read up to samplingRate levels, so a read yielding fewer
-						// windows adds zeros.
-						for (var j = c; j < samplingRate; j++) {
-							//没有声音就采样0.
-							samples.Add(0);
-						}
-					}
 				}
 			}
 
@@ -75,6 +68,17 @@ namespace Weldania.Video.Subtitles
 			if (sampleCount > 0) {
 				// The leftover partial window is divided by its actual count, unlike full windows.
 				samples.Add((float)sampleSum / (sampleCount * 32767));
+				c++;
+			}
+
+			//如果没有采集足够样品，则需要补全。
+			if (c < samplingRate) {
+				// Only a stream shorter than samplingRate windows is padded, with zero levels after
+				// its partial window, as the buffer overload pads a short buffer.
+				for (var j = c; j < samplingRate; j++) {
+					//没有声音就采样0.
+					samples.Add(0);
+				}
 			}
 		}
 

@@ -166,7 +166,7 @@ namespace Weldania.Video.Subtitles
             }
             catch (Exception ex)
             {
-                SendMsg("字幕检测失败: " + ex.Message);
+                SendError("字幕检测失败: " + ex.Message);
             }
             this.Processing = 1;
         }
@@ -274,6 +274,7 @@ namespace Weldania.Video.Subtitles
                 // loop before the frame reaches the detector.
                 if(this._stopped)
                 {
+                    img.Dispose();
                     return;
                 }
                 this.Processing = (double)img.Index / (double)vcs.FrameCount;

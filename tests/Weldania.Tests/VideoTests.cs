@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml.Linq;
 using FFmpegSharp;
 using Weldania.Video.Subtitles;
+using Weldania.Video.Subtitles.Hidden;
 using Xunit;
 using VideoFile = Weldania.Video.Subtitles.Video;
 
@@ -117,6 +118,17 @@ namespace Weldania.Tests
             Assert.Equal(24000, half.Length);
             for (int i = 0; i < half.Length; i++)
                 Assert.Equal(reference[2 * i], half[i]);
+
+            // The hidden sampler takes whole samples of every size, as the sampler of each size does.
+            foreach (var codec in new[] { "pcm_u8", "pcm_s16le", "pcm_s24le", "pcm_s32le" })
+            {
+                var stream = new MediaFile(Clips.Wave(codec)).Streams.OfType<AudioDecoderStream>().Single();
+                byte[] hidden = new __AudioSampling().TakePCM(stream, 16000);
+                stream.Close();
+                var video = new VideoFile(Clips.Wave(codec));
+                Assert.Equal(video.GetAudioPCM(16000), hidden);
+                video.Close();
+            }
         }
 
         static short[] Pcm(string path, int rate)
@@ -155,7 +167,8 @@ namespace Weldania.Tests
         [Fact]
         public void SamplersGiveOneLevelAWindowFromStreamAndBuffer()
         {
-            string tone = "sine=frequency=1000:sample_rate=16000:duration=3";
+            // The last read holds half a second and a partial window.
+            string tone = "sine=frequency=1000:sample_rate=16000:duration=2.55";
             var levels = new Dictionary<string, List<float>>();
             foreach (var codec in new[] { "pcm_u8", "pcm_s16le", "pcm_s24le", "pcm_s32le" })
             {
@@ -169,7 +182,7 @@ namespace Weldania.Tests
                     case 32: new AudioSampleingInt32().TakeSamples(stream, list); break;
                 }
                 stream.Close();
-                Assert.Equal(30, list.Count);
+                Assert.Equal(26, list.Count);
                 Assert.All(list, l => Assert.InRange(l, list[0] - 0.01, list[0] + 0.01));
                 levels[codec] = list;
             }
@@ -178,12 +191,16 @@ namespace Weldania.Tests
                 Assert.InRange(levels[codec][0], levels["pcm_s16le"][0] - 0.01, levels["pcm_s16le"][0] + 0.01);
 
             var s16 = new MediaFile(Clips.Wave("pcm_s16le", tone)).Streams.OfType<AudioDecoderStream>().Single();
-            var buffer = new byte[96000];
-            Assert.Equal(96000, s16.Read(buffer, 0, buffer.Length));
+            var hidden = new List<float>();
+            new __AudioSampling().TakeSamples(s16, hidden);
+            Assert.Equal(levels["pcm_s16le"], hidden);
+            s16.Seek(0, SeekOrigin.Begin);
+            var buffer = new byte[81600];
+            Assert.Equal(81600, s16.Read(buffer, 0, buffer.Length));
             s16.Close();
             var fromBuffer = new List<float>();
             new AudioSampleingInt16().TakeSamples(buffer, fromBuffer, 16000, 16, 1);
-            Assert.Equal(levels["pcm_s16le"], fromBuffer);
+            Assert.Equal(levels["pcm_s16le"].Take(25), fromBuffer);
         }
     }
 }

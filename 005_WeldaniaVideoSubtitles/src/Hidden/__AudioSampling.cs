@@ -25,15 +25,19 @@ namespace Weldania.Video.Subtitles.Hidden
 			//均值计算
 			int k = ads.SampleRate * ads.Channels / samplingRate;
 
-			// This variant reads every format as bytes, so the per-window levels are byte
-			// magnitudes over 255.
+			// Any sample size is read as its top 16 bits, so levels are magnitudes over 32767.
+			int bytes = ads.SampleSize / 8;
+
+			//采样计数器。
+			// Counts the windows of the whole stream, as the buffer overload counts those of its
+			// buffer.
+			int c = 0;
+
 			fixed (byte* pData = buff) {
 				while (true) {
 					//采样工作
 					int count = ads.Read(buff, 0, buff.Length);
 
-					//采样计数器。
-					int c = 0;
 					//点指针
 					byte* p = (byte*)pData;
 
@@ -46,12 +50,12 @@ namespace Weldania.Video.Subtitles.Hidden
 
 					//采样1/10 秒的内容
 					for (int i = 0; i < count; i++) {
-						sampleSum += Math.Abs(*p);
+						sampleSum += Math.Abs((int)Top16(p, bytes));
 						sampleCount++;
 
-						// Each window takes k + 1 values but divides by k.
-						if (sampleCount > k) {
-							samples.Add((float)sampleSum / (k * 255));
+						// Each window takes exactly k values, as in the buffer overload.
+						if (sampleCount >= k) {
+							samples.Add((float)sampleSum / (k * 32767));
 
 							sampleCount = 0;
 							sampleSum = 0;
@@ -59,17 +63,7 @@ namespace Weldania.Video.Subtitles.Hidden
 							c++;
 						}
 
-						p++;
-					}
-
-					//如果没有采集足够样品，则需要补全。
-					if (c < samplingRate) {
-						// Reads that give fewer than samplingRate windows are padded with zero
-						// levels.
-						for (var j = c; j < samplingRate; j++) {
-							//没有声音就采样0.
-							samples.Add(0);
-						}
+						p += bytes;
 					}
 				}
 			}
@@ -77,7 +71,18 @@ namespace Weldania.Video.Subtitles.Hidden
 			//最后一次误差的处理。
 			if (sampleCount > 0) {
 				// The trailing partial window is divided by its own count.
-				samples.Add((float)sampleSum / (sampleCount * 255));
+				samples.Add((float)sampleSum / (sampleCount * 32767));
+				c++;
+			}
+
+			//如果没有采集足够样品，则需要补全。
+			if (c < samplingRate) {
+				// Only a stream shorter than samplingRate windows is padded, with zero levels after
+				// its partial window, as the buffer overload pads a short buffer.
+				for (var j = c; j < samplingRate; j++) {
+					//没有声音就采样0.
+					samples.Add(0);
+				}
 			}
 		}
 
@@ -107,12 +112,12 @@ namespace Weldania.Video.Subtitles.Hidden
 
 				//采样1/10 秒的内容
 				for (int i = 0; i < count; i++) {
-					sampleSum += Math.Abs(*p);
+					sampleSum += Math.Abs((int)Top16(p, sampleSize / 8));
 					sampleCount++;
 
-					// Windows close at exactly k values here, unlike the stream overload.
+					// Windows close at exactly k values here.
 					if (sampleCount >= k) {
-						samples.Add((float)sampleSum / (k * 255));
+						samples.Add((float)sampleSum / (k * 32767));
 
 						sampleCount = 0;
 						sampleSum = 0;
@@ -120,7 +125,7 @@ namespace Weldania.Video.Subtitles.Hidden
 						c++;
 					}
 
-					p++;
+					p += sampleSize / 8;
 				}
 
 				//如果没有采集足够样品，则需要补全。
@@ -128,7 +133,7 @@ namespace Weldania.Video.Subtitles.Hidden
 					// Padding repeats the partial sum divided by a full k.
 					for (var j = c; j < samplingRate; j++) {
 						//用剩余的累计值补全。
-						samples.Add((float)sampleSum / (k * 255));
+						samples.Add((float)sampleSum / (k * 32767));
 					}
 				}
 			}
@@ -149,7 +154,8 @@ namespace Weldania.Video.Subtitles.Hidden
 				int count;
 
 				//是否是双声道。
-				var segment = ads.Channels;
+				int bytes = ads.SampleSize / 8;
+				var segment = ads.Channels * bytes;
 
 				while (true) {
 					count = ads.Read(buff, 0, buff.Length);
@@ -157,13 +163,12 @@ namespace Weldania.Video.Subtitles.Hidden
 					if (count <= 0) break;
 
 
-					// The byte pointer steps by Channels bytes, so multi-byte samples are split
-					// across entries.
+					// The pointer steps over a whole frame of Channels samples, keeping the first.
 					byte* arr = (pData + count);
 					byte* arr_d = (byte*)pData;
 
 					while (arr_d < arr) {
-						sh = (short)(*arr_d);
+						sh = Top16(arr_d, bytes);
 						pcm.Add(sh);
 						arr_d += segment;
 					}
@@ -203,6 +208,14 @@ namespace Weldania.Video.Subtitles.Hidden
 			}
 
 			return data;
+		}
+
+		/// <summary>
+		/// The top 16 bits of a little-endian sample of the given bytes; 8-bit samples centre on 128.
+		/// </summary>
+		private static unsafe short Top16(byte* sample, int bytes)
+		{
+			return bytes == 1 ? (short)((*sample - 128) << 8) : (short)(sample[bytes - 1] << 8 | sample[bytes - 2]);
 		}
 	}
 }
