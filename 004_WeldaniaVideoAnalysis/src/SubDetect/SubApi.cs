@@ -41,7 +41,7 @@ namespace Weldania.Video.Analysis.SubDetect
             while (p < pend)
             {
                 *pm = (byte)((p->Blue + p->Green + p->Green + p->Red) >> 2);
-                if (*pm > beyondCount)
+                if (*pm > threshold)
                     beyondCount++;
                 p++;
                 pm++;
