@@ -122,13 +122,18 @@ namespace Weldania.Tests
             // The hidden sampler takes whole samples of every size, as the sampler of each size does.
             foreach (var codec in new[] { "pcm_u8", "pcm_s16le", "pcm_s24le", "pcm_s32le" })
             {
-                var stream = new MediaFile(Clips.Wave(codec)).Streams.OfType<AudioDecoderStream>().Single();
+                var stream = Audio(Clips.Wave(codec));
                 byte[] hidden = new __AudioSampling().TakePCM(stream, 16000);
                 stream.Close();
                 var video = new VideoFile(Clips.Wave(codec));
                 Assert.Equal(video.GetAudioPCM(16000), hidden);
                 video.Close();
             }
+        }
+
+        static AudioDecoderStream Audio(string path)
+        {
+            return new MediaFile(path).Streams.OfType<AudioDecoderStream>().Single();
         }
 
         static short[] Pcm(string path, int rate)
@@ -172,7 +177,7 @@ namespace Weldania.Tests
             var levels = new Dictionary<string, List<float>>();
             foreach (var codec in new[] { "pcm_u8", "pcm_s16le", "pcm_s24le", "pcm_s32le" })
             {
-                var stream = new MediaFile(Clips.Wave(codec, tone)).Streams.OfType<AudioDecoderStream>().Single();
+                var stream = Audio(Clips.Wave(codec, tone));
                 var list = new List<float>();
                 switch (stream.SampleSize)
                 {
@@ -190,7 +195,7 @@ namespace Weldania.Tests
             foreach (var codec in new[] { "pcm_u8", "pcm_s24le", "pcm_s32le" })
                 Assert.InRange(levels[codec][0], levels["pcm_s16le"][0] - 0.01, levels["pcm_s16le"][0] + 0.01);
 
-            var s16 = new MediaFile(Clips.Wave("pcm_s16le", tone)).Streams.OfType<AudioDecoderStream>().Single();
+            var s16 = Audio(Clips.Wave("pcm_s16le", tone));
             var hidden = new List<float>();
             new __AudioSampling().TakeSamples(s16, hidden);
             Assert.Equal(levels["pcm_s16le"], hidden);

@@ -97,6 +97,7 @@ namespace Weldania.Video.Subtitles.Hidden
 			int sampleSum = 0;
 			//均值计算
 			int k = sampleRate * channels / samplingRate;
+			int bytes = sampleSize / 8;
 
 			fixed (byte* pData = buff) {
 				//整体数据
@@ -112,7 +113,7 @@ namespace Weldania.Video.Subtitles.Hidden
 
 				//采样1/10 秒的内容
 				for (int i = 0; i < count; i++) {
-					sampleSum += Math.Abs((int)Top16(p, sampleSize / 8));
+					sampleSum += Math.Abs((int)Top16(p, bytes));
 					sampleCount++;
 
 					// Windows close at exactly k values here.
@@ -125,7 +126,7 @@ namespace Weldania.Video.Subtitles.Hidden
 						c++;
 					}
 
-					p += sampleSize / 8;
+					p += bytes;
 				}
 
 				//如果没有采集足够样品，则需要补全。
