@@ -111,7 +111,7 @@ namespace Weldania.CloudAPI.XunFei.SpeechRecog
 						//写音频
 						if (writeAudioCount > 0)
 						{
-							ret = QISRAudioWrite(sessionId, (byte*)((long)p + waveDataPos), writeAudioCount, waveStatus, &epStatus, &recogStatus);
+							ret = QISRAudioWrite(sessionId, p + waveDataPos, writeAudioCount, waveStatus, &epStatus, &recogStatus);
 
 							// A failed write leaves the loop, but the LAST write and the result
 							// polling below still run on the same session.

@@ -51,7 +51,7 @@ namespace Weldania.Video.Subtitles
 
 						// Each window takes exactly k values, as in the buffer overload.
 						if (sampleCount >= k) {
-							samples.Add((float)sampleSum / (k * 32767));
+							samples.Add((float)sampleSum / (k * short.MaxValue));
 
 							sampleCount = 0;
 							sampleSum = 0;
@@ -67,7 +67,7 @@ namespace Weldania.Video.Subtitles
 			//最后一次误差的处理。
 			if (sampleCount > 0) {
 				// The leftover partial window is divided by its actual count, unlike full windows.
-				samples.Add((float)sampleSum / (sampleCount * 32767));
+				samples.Add((float)sampleSum / (sampleCount * short.MaxValue));
 				c++;
 			}
 
@@ -110,7 +110,7 @@ namespace Weldania.Video.Subtitles
 
 					// Windows close at exactly k values here.
 					if (sampleCount >= k) {
-						samples.Add((float)sampleSum / (k * 32767));
+						samples.Add((float)sampleSum / (k * short.MaxValue));
 
 						sampleCount = 0;
 						sampleSum = 0;
@@ -127,7 +127,7 @@ namespace Weldania.Video.Subtitles
 					// zeros.
 					for (var j = c; j < samplingRate; j++) {
 						//用剩余的累计值补全。
-						samples.Add((float)sampleSum / (k * 32767));
+						samples.Add((float)sampleSum / (k * short.MaxValue));
 					}
 				}
 			}
@@ -176,11 +176,11 @@ namespace Weldania.Video.Subtitles
 			var srcSampleRate = ads.SampleRate;
 
 			//源采样率和目标采样率进行比
-			var divide = (double)srcSampleRate / (double)sampleRate;
+			var divide = (double)srcSampleRate / sampleRate;
 
 			//提取指定采样率的伪pcm数据。
 			//对这个数解析rate
-			int len = (int)(pcm.Count * ((double)(sampleRate) / (double)(srcSampleRate)));
+			int len = (int)(pcm.Count * ((double)sampleRate / srcSampleRate));
 			var output = new List<short>(len);
 			for (var i = 0; i < len; i++) {
 				//再次score进行均分共享。

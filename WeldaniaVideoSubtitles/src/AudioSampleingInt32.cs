@@ -173,11 +173,11 @@ namespace Weldania.Video.Subtitles
 			var srcSampleRate = ads.SampleRate;
 
 			//源采样率和目标采样率进行比
-			var divide = (double)srcSampleRate / (double)sampleRate;
+			var divide = (double)srcSampleRate / sampleRate;
 
 			//提取指定采样率的伪pcm数据。
 			//对这个数解析rate
-			int len = (int)(pcm.Count * ((double)(sampleRate) / (double)(srcSampleRate)));
+			int len = (int)(pcm.Count * ((double)sampleRate / srcSampleRate));
 			var output = new List<short>(len);
 			for (var i = 0; i < len; i++) {
 				//再次score进行均分共享。

@@ -33,7 +33,7 @@ namespace Weldania.Video.Subtitles
 					int count = ads.Read(buff, 0, buff.Length);
 
 					//点指针
-					byte* p = (byte*)pData;
+					byte* p = pData;
 
 					//过滤掉采样内容
 					count = count * 8 / ads.SampleSize;
@@ -97,7 +97,7 @@ namespace Weldania.Video.Subtitles
 				//采样计数器，将小于采集的1/10秒数据补全。
 				int c = 0;
 				//点指针
-				byte* p = (byte*)pData;
+				byte* p = pData;
 
 				//过滤掉采样内容
 				count = count * 8 / sampleSize;
@@ -155,8 +155,8 @@ namespace Weldania.Video.Subtitles
 
 					// Stepping by Channels bytes keeps the first channel of interleaved 8-bit
 					// data.
-					byte* arr = (pData + count);
-					byte* arr_d = (byte*)pData;
+					byte* arr = pData + count;
+					byte* arr_d = pData;
 
 					while (arr_d < arr) {
 						// Unsigned 8-bit centres on 128; moved to signed and scaled to 16 bits.
@@ -175,11 +175,11 @@ namespace Weldania.Video.Subtitles
 			var srcSampleRate = ads.SampleRate;
 
 			//源采样率和目标采样率进行比
-			var divide = (double)srcSampleRate / (double)sampleRate;
+			var divide = (double)srcSampleRate / sampleRate;
 
 			//提取指定采样率的伪pcm数据。
 			//对这个数解析rate
-			int len = (int)(pcm.Count * ((double)(sampleRate) / (double)(srcSampleRate)));
+			int len = (int)(pcm.Count * ((double)sampleRate / srcSampleRate));
 			var output = new List<short>(len);
 			for (var i = 0; i < len; i++) {
 				//再次score进行均分共享。

@@ -27,8 +27,7 @@ namespace Weldania.Video.Subtitles
 			// is Length / 2.
 			fixed (byte* e = data) {
 				short* p = (short*)e;
-				var list = Handle(length, step, p);
-				return list;
+				return Handle(length, step, p);
 			}
 		}
 
@@ -40,8 +39,7 @@ namespace Weldania.Video.Subtitles
 			int length = arr.Length;
 			int step = rate / 10;
 			fixed (short* p = arr) {
-				var list = Handle(length, step, p);
-				return list;
+				return Handle(length, step, p);
 			}
 		}
 
@@ -55,7 +53,7 @@ namespace Weldania.Video.Subtitles
 			var pcm = new double[length / step + 1];
 
 			//16位整数的范围
-			double maxInt16 = 32767;
+			double maxInt16 = short.MaxValue;
 
 			//每step样本数，求得平均绝对值。
 			for (int i = 0; i < length; i++) {
@@ -74,8 +72,7 @@ namespace Weldania.Video.Subtitles
 			double avg = 0;
 			// The average is computed but never feeds the threshold, which stays fixed at 0.006.
 			foreach (var n in pcm) {
-				double value = n;
-				avg += value;
+				avg += n;
 			}
 
 			avg /= pcm.Length;

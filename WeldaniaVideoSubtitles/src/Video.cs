@@ -243,7 +243,7 @@ namespace Weldania.Video.Subtitles
             {
                 return false;
             }
-            this.Processing = (double)img.Index / (double)vcs.FrameCount;
+            this.Processing = (double)img.Index / vcs.FrameCount;
             if (this.OnFrame != null)
             {
                 this.OnFrame(img.Image, img.Index);
@@ -277,7 +277,7 @@ namespace Weldania.Video.Subtitles
                     img.Dispose();
                     return;
                 }
-                this.Processing = (double)img.Index / (double)vcs.FrameCount;
+                this.Processing = (double)img.Index / vcs.FrameCount;
                 if (this.OnFrame != null)
                 {
                     this.OnFrame(img.Image, img.Index);
@@ -506,7 +506,7 @@ namespace Weldania.Video.Subtitles
                 {
                     // Copies exactly data.Length bytes, so the image buffer must be at least width
                     // * height * 3 bytes for BGR24.
-                    Std.Memcpy((void*)img.Start, (void*)src, data.Length);
+                    Std.Memcpy(img.Start, src, data.Length);
                 }
             }
             var f = new SubFrame() { Image = img, Index = this._frameIdx };
@@ -599,18 +599,16 @@ namespace Weldania.Video.Subtitles
             float max = 0.00001f;
             foreach (var m in this.AudioSamples)
             {
-                float m2 = (float)m;
-                if (max < m2)
+                if (max < m)
                 {
-                    max = m2;
+                    max = m;
                 }
             }
             foreach (var m in this.AudioSamples)
             {
-                float m2 = (float)m;
                 // Scales each sample against the largest one into a byte. For example, with a max
                 // of 0.5, a sample of 0.25 becomes 0.5 * 255 = 127.5, which is written as 127.
-                float k = m2 / max;
+                float k = m / max;
                 k *= 255;
                 byte tm = (byte)(k);
                 correct.Add(tm);

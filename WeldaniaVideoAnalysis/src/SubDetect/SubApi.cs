@@ -27,15 +27,12 @@ namespace Weldania.Video.Analysis.SubDetect
             if (Mask != null)
                 return;
 
-            ImageRgb24 img = Image;
             int width = Image.Width;
-            int height = Image.Height;
-            ImageRgb24 imgBgr = img;
-            ImageU8 imgMask = new ImageU8(imgBgr.Width, imgBgr.Height);
+            ImageU8 imgMask = new ImageU8(Image.Width, Image.Height);
 
             //像素值过滤
             int threshold = isWhiteHD ? 230 : 150;
-            Rgb24* p = imgBgr.Start, pend = p + imgBgr.Length;  //源图像
+            Rgb24* p = Image.Start, pend = p + Image.Length;  //源图像
             byte* pm = imgMask.Start;  //目标图像
             int beyondCount = 0;
             while (p < pend)
@@ -99,9 +96,9 @@ namespace Weldania.Video.Analysis.SubDetect
                     // Bright pixels within distance 1 of an edge become seeds (0); everything else
                     // is set to 255 for the second transform.
                     if (*pb > 1 || *pm2 < threshold)
-                        *pb = (byte)255;
+                        *pb = 255;
                     else
-                        *pb = (byte)0;
+                        *pb = 0;
                     pm2++;
                     pb++;
                 }
@@ -114,9 +111,9 @@ namespace Weldania.Video.Analysis.SubDetect
                 for (int j = 0; j < bw.Height; j++)
                 {
                     for (int i = 0; i < xmin; i++)
-                        bw[j, i] = (byte)255;
+                        bw[j, i] = 255;
                     for (int i = xmax; i < bw.Width; i++)
-                        bw[j, i] = (byte)255;
+                        bw[j, i] = 255;
                 }
 
                 byte* bwStart = bw.Start;
@@ -128,9 +125,9 @@ namespace Weldania.Video.Analysis.SubDetect
                         // Final mask is 255 only where a pixel lies within distance 2 of a seed
                         // and its gray value is at least 100.
                         if (*bwStart > 2 || *pm3 < 100)
-                            *bwStart = (byte)0;
+                            *bwStart = 0;
                         else
-                            *bwStart = (byte)255;
+                            *bwStart = 255;
                         bwStart++;
                         pm3++;
                     }

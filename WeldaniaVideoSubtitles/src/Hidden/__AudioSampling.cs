@@ -39,7 +39,7 @@ namespace Weldania.Video.Subtitles.Hidden
 					int count = ads.Read(buff, 0, buff.Length);
 
 					//点指针
-					byte* p = (byte*)pData;
+					byte* p = pData;
 
 					//过滤掉采样内容
 					count = count * 8 / ads.SampleSize;
@@ -55,7 +55,7 @@ namespace Weldania.Video.Subtitles.Hidden
 
 						// Each window takes exactly k values, as in the buffer overload.
 						if (sampleCount >= k) {
-							samples.Add((float)sampleSum / (k * 32767));
+							samples.Add((float)sampleSum / (k * short.MaxValue));
 
 							sampleCount = 0;
 							sampleSum = 0;
@@ -71,7 +71,7 @@ namespace Weldania.Video.Subtitles.Hidden
 			//最后一次误差的处理。
 			if (sampleCount > 0) {
 				// The trailing partial window is divided by its own count.
-				samples.Add((float)sampleSum / (sampleCount * 32767));
+				samples.Add((float)sampleSum / (sampleCount * short.MaxValue));
 				c++;
 			}
 
@@ -106,7 +106,7 @@ namespace Weldania.Video.Subtitles.Hidden
 				//采样计数器，将小于采集的1/10秒数据补全。
 				int c = 0;
 				//点指针
-				byte* p = (byte*)pData;
+				byte* p = pData;
 
 				//过滤掉采样内容
 				count = count * 8 / sampleSize;
@@ -118,7 +118,7 @@ namespace Weldania.Video.Subtitles.Hidden
 
 					// Windows close at exactly k values here.
 					if (sampleCount >= k) {
-						samples.Add((float)sampleSum / (k * 32767));
+						samples.Add((float)sampleSum / (k * short.MaxValue));
 
 						sampleCount = 0;
 						sampleSum = 0;
@@ -134,7 +134,7 @@ namespace Weldania.Video.Subtitles.Hidden
 					// Padding repeats the partial sum divided by a full k.
 					for (var j = c; j < samplingRate; j++) {
 						//用剩余的累计值补全。
-						samples.Add((float)sampleSum / (k * 32767));
+						samples.Add((float)sampleSum / (k * short.MaxValue));
 					}
 				}
 			}
@@ -165,8 +165,8 @@ namespace Weldania.Video.Subtitles.Hidden
 
 
 					// The pointer steps over a whole frame of Channels samples, keeping the first.
-					byte* arr = (pData + count);
-					byte* arr_d = (byte*)pData;
+					byte* arr = pData + count;
+					byte* arr_d = pData;
 
 					while (arr_d < arr) {
 						sh = Top16(arr_d, bytes);
@@ -184,11 +184,11 @@ namespace Weldania.Video.Subtitles.Hidden
 			var srcSampleRate = ads.SampleRate;
 
 			//源采样率和目标采样率进行比
-			var divide = (double)srcSampleRate / (double)sampleRate;
+			var divide = (double)srcSampleRate / sampleRate;
 
 			//提取指定采样率的伪pcm数据。
 			//对这个数解析rate
-			int len = (int)(pcm.Count * ((double)(sampleRate) / (double)(srcSampleRate)));
+			int len = (int)(pcm.Count * ((double)sampleRate / srcSampleRate));
 			var output = new List<short>(len);
 			for (var i = 0; i < len; i++) {
 				//再次score进行均分共享。
