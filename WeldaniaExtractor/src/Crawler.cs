@@ -202,9 +202,9 @@ namespace Weldania.Extractor
                     var stream = webResult.GetResponseStream();
 
                     // A network stream has no Length, so the body is read to its end.
-                    var array = new MemoryStream();
-                    stream.CopyTo(array);
-                    return array.ToArray();
+                    var body = new MemoryStream();
+                    stream.CopyTo(body);
+                    return body.ToArray();
                 }
             }
             catch (Exception ex)
@@ -265,8 +265,6 @@ namespace Weldania.Extractor
             // ExceptionReceived.
             if (res == null)
                 return string.Empty;
-
-            string contentType = res.ContentType;
 
             Uri uri = res.ResponseUri;
 
@@ -612,9 +610,9 @@ namespace Weldania.Extractor
             {
                 // For a non-HTTP response the cast yields null, the property access throws, and
                 // UTF-8 is kept.
-                var httpressponse = res as HttpWebResponse;
+                var httpResponse = res as HttpWebResponse;
                 // The charset comes from Content-Type; Content-Encoding names the compression.
-                string sCharacterSet = httpressponse.CharacterSet;
+                string sCharacterSet = httpResponse.CharacterSet;
                 if (!string.IsNullOrEmpty(sCharacterSet))
                     encoding = Encoding.GetEncoding(sCharacterSet);
             }

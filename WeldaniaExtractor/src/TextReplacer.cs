@@ -108,12 +108,12 @@ namespace Weldania.Extractor
 
             // A missing "old" or "new" child makes SelectSingleNode return null and this line
             // throws.
-            String OldStringTxt = nav.SelectSingleNode("old").Value.Trim();
-            String NewString = nav.SelectSingleNode("new").Value.Trim();
-            String oldString = RegexTextReplacer.GetNakedString(OldStringTxt);
-            NewString = RegexTextReplacer.GetNakedString(NewString);
+            String oldStringText = nav.SelectSingleNode("old").Value.Trim();
+            String newString = nav.SelectSingleNode("new").Value.Trim();
+            String oldString = RegexTextReplacer.GetNakedString(oldStringText);
+            newString = RegexTextReplacer.GetNakedString(newString);
 
-            return new RegexTextReplacer(oldString, NewString);
+            return new RegexTextReplacer(oldString, newString);
         }
 
         /// <summary>
